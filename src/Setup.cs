@@ -333,9 +333,9 @@ internal static class Setup {
     // True only for a file under dir.
     private static bool InFolder(string file, string dir) {
         if (string.IsNullOrEmpty(file) || string.IsNullOrEmpty(dir)) return false;
-        // The trailing backslash keeps a sibling out: for dir "C:\P\App", the file
+        // The trailing separator keeps a sibling out: for dir "C:\P\App", the file
         // "C:\P\App2\x.exe" does not start with "C:\P\App\".
-        var root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+        var root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         return Path.GetFullPath(file).StartsWith(root, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -359,7 +359,7 @@ internal static class Setup {
         DeleteDir(to);
         Directory.CreateDirectory(to);
         // An entry whose name climbs out of the target folder is refused.
-        string root = Path.GetFullPath(to).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(to).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         using (Stream z = Payload())
         using (var zip = new ZipArchive(z, ZipArchiveMode.Read)) {
             // The bar runs 0-0.95 here by bytes unpacked, 1 once the swap is done.
@@ -368,11 +368,11 @@ internal static class Setup {
             foreach (var e in zip.Entries) total += e.Length;
             bool packedExe = false;
             foreach (var e in zip.Entries) {
-                string rel = e.FullName.Replace('/', '\\');
-                int slash = rel.IndexOf('\\');
+                string rel = e.FullName.Replace('/', Path.DirectorySeparatorChar);
+                int slash = rel.IndexOf(Path.DirectorySeparatorChar);
                 // The package's top folder is dropped: "PaintBrush/res/a.png" becomes "res\a.png"
                 // in the target, and a file at the zip's top level, with no slash, is skipped.
-                if (slash < 0 || rel.EndsWith("\\")) continue;        // a folder of its own
+                if (slash < 0 || rel.EndsWith(Path.DirectorySeparatorChar.ToString())) continue;        // a folder of its own
                 string name = rel.Substring(slash + 1);
                 if (string.Equals(name, ExeName, StringComparison.OrdinalIgnoreCase)) packedExe = true;
                 // GetFullPath folds any ".." first, so the prefix test below sees where the file
