@@ -49,27 +49,29 @@ internal static class Setup {
 
     [STAThread]
     static int Main(string[] args) {
-        var cfg = ReadConfig();
-        AppName   = cfg["app_name"];
-        AppId     = cfg["app_id"];
-        Version   = cfg["version"];
-        ExeName   = AppName + ".exe";
-        LinkName  = cfg.ContainsKey("link_name") && cfg["link_name"].Length > 0 ? cfg["link_name"] : AppName;
-        Programs  = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs");
-        // install_dir has passed the file-name check, so it holds no separator and Dir is always
-        // one level below Programs.
-        Dir       = Path.Combine(Programs, cfg["install_dir"]);
-        LogFile   = Path.Combine(Path.GetTempPath(), LogFor(AppId));
-        Application.EnableVisualStyles();
-
         string mode = args.Length > 0 ? args[0].ToLowerInvariant() : "";
         // The quiet switch counts anywhere in the arguments, but only the first argument picks the
         // mode: "/quiet /update" is a plain quiet install.
         Quiet = Array.Exists(args, a => string.Equals(a, "/quiet", StringComparison.OrdinalIgnoreCase)
                                     || string.Equals(a, "/S", StringComparison.OrdinalIgnoreCase));
-        Log("start " + Version + " " + string.Join(" ", args));
+        // Until setup.txt has passed its check, a failure goes to the plain log.
+        LogFile   = Path.Combine(Path.GetTempPath(), LogFor(null));
+        Application.EnableVisualStyles();
 
         try {
+            var cfg = ReadConfig();
+            AppName   = cfg["app_name"];
+            AppId     = cfg["app_id"];
+            Version   = cfg["version"];
+            ExeName   = AppName + ".exe";
+            LinkName  = cfg.ContainsKey("link_name") && cfg["link_name"].Length > 0 ? cfg["link_name"] : AppName;
+            Programs  = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs");
+            // install_dir has passed the file-name check, so it holds no separator and Dir is always
+            // one level below Programs.
+            Dir       = Path.Combine(Programs, cfg["install_dir"]);
+            LogFile   = Path.Combine(Path.GetTempPath(), LogFor(AppId));
+            Log("start " + Version + " " + string.Join(" ", args));
+
             // The asking stage of an uninstall takes no lock. It exits right after starting its
             // copy, and that copy ("/uninstall-run") must get the lock with WaitOne(0) while this
             // process may still be alive.

@@ -135,7 +135,9 @@ public sealed class SetupTests : IDisposable {
     }
 
     [Fact]
-    public void APackageWithoutTheExeOrWithAnEntryOutsideItsFolderIsRefused() {
+    public void APackageWithoutTheExeOrWithAnEntryOutsideItsFolderOrSettingsIsRefused() {
+        Assert.Equal(1, Run(Patched("\nversion=", "\nversio_="), "/quiet"));
+        Assert.Contains("could not be installed: setup.txt: version", Log);
         Assert.Equal(1, Run(Patched("PaintBrush/PaintBrush.exe", "PaintBrush/PaintBrush.txt"), "/quiet"));
         Assert.Contains("this installer is damaged (it holds no PaintBrush.exe)", Log);
         Assert.Equal(1, Run(Patched("PaintBrush/PaintBrush.ico", "PaintBrush/../../Evil.ico"), "/quiet"));
