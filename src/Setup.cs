@@ -122,7 +122,7 @@ internal static class Setup {
     }
 
     private static int Busy() {
-        string said = AppName + (" setup is already running.");
+        string said = AppName + " setup is already running.";
         Log(said + " (exit code 5)");
         if (!Quiet)
             Box(() => MessageBox.Show(said, AppName, MessageBoxButtons.OK, MessageBoxIcon.Information), said);
@@ -211,7 +211,7 @@ internal static class Setup {
     private static bool OpensApp(int code, bool update, bool failed) {
         // Updates never go through WaitClosed, so code is 0 or 1 here. A failed update reopens
         // whatever copy is in Dir.
-        if (update) return code == 0 ? true : failed;
+        if (update) return code == 0 || failed;
         return code == 0 && !Quiet;
     }
 
@@ -264,11 +264,10 @@ internal static class Setup {
         var r = DialogResult.None;
         if (win != null && win.IsHandleCreated) {
             try {
-                var f = win;
                 // Invoke waits for the box, so r holds the answer when it returns. With win as
                 // owner, the box stays above the progress window.
-                f.Invoke(new Action(() => r = Box(() => MessageBox.Show(win, text, AppName,
-                                                                        buttons, MessageBoxIcon.Information), text)));
+                win.Invoke(new Action(() => r = Box(() => MessageBox.Show(win, text, AppName,
+                                                                          buttons, MessageBoxIcon.Information), text)));
             } catch (Exception e) { Log("not asked (" + e.Message + "): " + text); }
         } else {
             r = Box(() => MessageBox.Show(text, AppName, buttons, MessageBoxIcon.Information), text);
@@ -317,7 +316,7 @@ internal static class Setup {
                 var p = Process.GetProcessById(pid);
                 // The named process gets one minute. If it is still there, the update fails and,
                 // being an update, reopens the app.
-                if (!p.WaitForExit(60000)) throw new Exception(AppName + (" did not close."));
+                if (!p.WaitForExit(60000)) throw new Exception(AppName + " did not close.");
             } catch (ArgumentException) { }          // already gone
         }
         var grace = DateTime.UtcNow.AddSeconds(20);
@@ -544,7 +543,7 @@ internal static class Setup {
     private static string IconFile() {
         // Named after the install folder: install_dir "PaintBrush" gives "PaintBrush
         // icons\PaintBrush.ico", so installs in different folders keep separate icons.
-        return Path.Combine(IconFolder(), System.IO.Path.GetFileName(Dir) + ".ico");
+        return Path.Combine(IconFolder(), Path.GetFileName(Dir) + ".ico");
     }
 
     // Removes this install's icon, and the icon folder once it is empty.
