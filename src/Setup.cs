@@ -42,7 +42,7 @@ internal static class Setup {
 
     // Only one setup.exe for this app runs at once: a second could rename the
     // folder out from under the first, or walk in while it is unpacking.
-    private static Mutex One;
+    private static Mutex SetupLock;
 
     [DllImport("shell32.dll")]
     private static extern void SHChangeNotify(int eventId, uint flags, IntPtr item1, IntPtr item2);
@@ -110,10 +110,10 @@ internal static class Setup {
         try {
             // The "Local\" prefix scopes the name to this logon session. A backslash anywhere else
             // in a mutex name is not allowed, hence the replacement.
-            One = new Mutex(false, "Local\\PaintBrush-setup-" + AppId.Replace('\\', '_'));
-            // WaitOne(0) does not wait: a lock already held means another setup is running. One
-            // stays in a static field, so the lock is held until this process exits.
-            try { return One.WaitOne(0); }
+            SetupLock = new Mutex(false, "Local\\PaintBrush-setup-" + AppId.Replace('\\', '_'));
+            // WaitOne(0) does not wait: a lock already held means another setup is running.
+            // SetupLock stays in a static field, so the lock is held until this process exits.
+            try { return SetupLock.WaitOne(0); }
             catch (AbandonedMutexException) { return true; }   // the last one died holding it
         } catch (Exception e) {
             Log("no setup lock (" + e.Message + "): going on without one");
